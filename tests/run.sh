@@ -1,5 +1,5 @@
 #!/bin/bash
-# POS Kasa testleri: kurulum, acilista yazici, yazdirma (once .ci/run ile derlenmis olmali)
+# POS Kasa testleri: kurulum, acilista yazici, yazdirma, kasa ekrani (once .ci/run ile derlenmis olmali)
 root=$(cd "$(dirname "$0")/.." && pwd)
 export HOME=$(mktemp -d)
 . "$root/stubs/env"
@@ -16,7 +16,7 @@ check()
 # bu testin baslattigi ajan surecleri (komut satirinda bu HOME var)
 agents() { pgrep -f "^powershell.exe .*$HOME/.*print-agent.ps1"; }
 stop() { kill "$@" 2>/dev/null; for i in $(seq 50); do kill -0 "$@" 2>/dev/null || return 0; sleep 0.1; done; }
-trap 'stop $(pgrep -f "$HOME/") 2>/dev/null; rm -rf "$HOME"' EXIT
+trap 'stop $(pgrep -f "$HOME/") $xvfb 2>/dev/null; rm -rf "$HOME"' EXIT
 
 # ajan cevabinda $1 gorunene kadar bekle (en cok 15 sn)
 answers()
@@ -56,6 +56,22 @@ check "fis: yaziciya aynen gitti" [ "$(cat "$PRINTER_FILE")" = "$receipt" ]
 check "bos fis: 400" [ "$(curl -s -o /dev/null -w '%{http_code}' -X POST --data-binary ' ' "$url/print")" = 400 ]
 check "bos fis: yazici ayni" [ "$(cat "$PRINTER_FILE")" = "$receipt" ]
 check "bilinmeyen yol: 404" [ "$(curl -s -o /dev/null -w '%{http_code}' "$url/yok")" = 404 ]
+
+# 4. kasa ekrani: ajani baslatir, Edge --app penceresi POS simgesiyle tam ekran acilir
+stop $(agents)
+d=50; while [ -e /tmp/.X11-unix/X$d ] || [ -e /tmp/.X$d-lock ]; do d=$((d + 1)); done
+Xvfb :$d -screen 0 1024x768x24 > /dev/null 2>&1 &
+xvfb=$!; disown
+export DISPLAY=:$d
+for i in $(seq 50); do xdpyinfo > /dev/null 2>&1 && break; sleep 0.1; done
+mono "$inst/PosKasa.exe" > "$HOME/kasa.log" 2>&1
+edge=$(pgrep -f "^msedge.exe .*--kiosk-printing .*--user-data-dir=$HOME/[^ ]*PosKasaEdge --app=https://kasa.isletme.example/")
+check "kasa: Edge uygulama penceresi acik" [ -n "$edge" ]
+win=$(for w in $(xwininfo -root -children | awk '/^ +0x/ {print $1}'); do
+    xprop -id $w _NET_WM_PID | grep -q " = $edge\$" && xwininfo -id $w | grep -q IsViewable && echo $w; done)
+check "kasa: pencere POS simgesini aldi" eval '[ -n "$win" ] && xprop -id "$win" WM_SETICON_BIG | grep -qF "= \"$inst/PosKasa.exe\""'
+check "kasa: pencere ekrani kapliyor" eval '[ -n "$win" ] && xwininfo -id "$win" | grep -q -- "-geometry 1024x768+0+0"'
+check "kasa: ajan v6 cevap veriyor" answers '"v":6'
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]

@@ -162,7 +162,7 @@ class Program
         Process.Start(new ProcessStartInfo { FileName = edge, Arguments = args, UseShellExecute = true });
 
         // Pencere acilinca logoyu arka planda bas (acilisi bekletmez).
-        ThreadPool.QueueUserWorkItem(delegate { StampPosIcon(); });
+        new Thread(StampPosIcon).Start();
     }
 
     // Masaustu simgesiyle acilan Edge pencereleri POS logosunu alsin: exe'nin ilk
