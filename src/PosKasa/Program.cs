@@ -99,8 +99,7 @@ class Program
         Directory.CreateDirectory(dir);
         WriteAgent(dir);
 
-        string body = AgentBody();
-        if (body.IndexOf("\"v\":6", StringComparison.Ordinal) >= 0) return;  // guncel
+        if (AgentBody().IndexOf("\"v\":6", StringComparison.Ordinal) >= 0) return;  // guncel
 
         // portta eski surum varsa once onu durdur
         if (PortOpen())
@@ -183,7 +182,7 @@ class Program
         }
     }
 
-    static bool StampWindow(IntPtr hwnd, IntPtr l)
+    static bool StampWindow(IntPtr hwnd, IntPtr lParam)
     {
         if (!IsWindowVisible(hwnd)) return true;
         uint p;
@@ -225,8 +224,7 @@ class Program
             using (var c = new TcpClient())
             {
                 IAsyncResult ar = c.BeginConnect("127.0.0.1", 9247, null, null);
-                bool ok = ar.AsyncWaitHandle.WaitOne(400);
-                if (!ok) return false;
+                if (!ar.AsyncWaitHandle.WaitOne(400)) return false;
                 c.EndConnect(ar);
                 return true;
             }
